@@ -125,52 +125,73 @@ namespace VALRIVIA
         public static void init_Users(string _arg)
         {
 
-            // If cli.exe is missing, cli-2.0.exe is copied into its place. File.Copy throws if
-            // that source is also missing.
-            if (!File.Exists(_cli_exe))
+            try
             {
-                File.Copy(_cli_2_exe, _cli_exe);
+                // If cli.exe is missing, cli-2.0.exe is copied into its place. File.Copy throws if
+                // that source is also missing, and the catch below logs it.
+                if (!File.Exists(_cli_exe))
+                {
+                    File.Copy(_cli_2_exe, _cli_exe);
+                }
+
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                startInfo.RedirectStandardOutput = true;
+                startInfo.UseShellExecute = false;
+                startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\bin\cli.exe";
+                startInfo.Arguments = _arg;
+
+                Process process_1 = new Process();
+                process_1.StartInfo = startInfo;
+                // The process is started but not waited on, so the call returns at once.
+                process_1.Start();
             }
-
-            ProcessStartInfo startInfo = new ProcessStartInfo();
-            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            startInfo.RedirectStandardOutput = true;
-            startInfo.UseShellExecute = false;
-            startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\bin\cli.exe";
-            startInfo.Arguments = _arg;
-
-            Process process_1 = new Process();
-            process_1.StartInfo = startInfo;
-            // The process is started but not waited on, so the call returns at once.
-            process_1.Start();
+            catch
+            {
+                Log_Write("init_Users Error..");
+            }
         }
 
         public static void init_Inventory()
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo();
-            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            startInfo.RedirectStandardOutput = false;
-            startInfo.UseShellExecute = false;
-            startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\env.exe";
+            try
+            {
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                startInfo.RedirectStandardOutput = false;
+                startInfo.UseShellExecute = false;
+                startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\env.exe";
 
-            Process process_1 = new Process();
-            process_1.StartInfo = startInfo;
-            process_1.Start();
+                Process process_1 = new Process();
+                process_1.StartInfo = startInfo;
+                process_1.Start();
+            }
+            catch
+            {
+                Log_Write("init_Inventory Error..");
+            }
         }
 
         public static void init_Core()
         {
             Log_Write("Core func running..");
-            ProcessStartInfo startInfo = new ProcessStartInfo();
-            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            startInfo.RedirectStandardOutput = true;
-            startInfo.UseShellExecute = false;
-            startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\core.exe";
-            startInfo.Arguments = "";  
+            try
+            {
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                startInfo.RedirectStandardOutput = true;
+                startInfo.UseShellExecute = false;
+                startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\core.exe";
+                startInfo.Arguments = "";  
 
-            Process process_1 = new Process();
-            process_1.StartInfo = startInfo;
-            process_1.Start();
+                Process process_1 = new Process();
+                process_1.StartInfo = startInfo;
+                process_1.Start();
+            }
+            catch
+            {
+                Log_Write("init_Core Error..");
+            }
         }
 
         public static void Log_Write(string log)

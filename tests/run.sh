@@ -54,5 +54,13 @@ check "no init.exe: the worker still runs" "$first_pass"
 stop "no init.exe"
 check "no init.exe: the stop error is logged" 'grep -q -- "-- onStop Error..$" "$log"'
 
+lay
+rm "$r/${a}bin\cli-2.0.exe"
+start faketime -m -f '+0 x200'
+until_ok '[ "$(n core.exe)" = 2 ] || ! kill -0 $svc 2>/dev/null'
+check "no cli: the service goes on, and core runs on the 7th cycle" '[ "$(n core.exe)" = 2 ] && kill -0 $svc 2>/dev/null'
+check "no cli: the missing cli is logged on each cycle" '[ "$(grep -c -- "-- init_Users Error..$" "$log")" -ge 7 ]'
+stop "no cli"
+
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
