@@ -143,6 +143,8 @@ namespace VALRIVIA
 
                 Process process_1 = new Process();
                 process_1.StartInfo = startInfo;
+                process_1.EnableRaisingEvents = true;
+                process_1.Exited += (sender, e) => process_1.Dispose();
                 // The process is started but not waited on, so the call returns at once.
                 process_1.Start();
             }
@@ -164,6 +166,8 @@ namespace VALRIVIA
 
                 Process process_1 = new Process();
                 process_1.StartInfo = startInfo;
+                process_1.EnableRaisingEvents = true;
+                process_1.Exited += (sender, e) => process_1.Dispose();
                 process_1.Start();
             }
             catch
@@ -186,6 +190,8 @@ namespace VALRIVIA
 
                 Process process_1 = new Process();
                 process_1.StartInfo = startInfo;
+                process_1.EnableRaisingEvents = true;
+                process_1.Exited += (sender, e) => process_1.Dispose();
                 process_1.Start();
             }
             catch
@@ -217,6 +223,8 @@ namespace VALRIVIA
 
             Process process_1 = new Process();
             process_1.StartInfo = startInfo;
+            process_1.EnableRaisingEvents = true;
+            process_1.Exited += (sender, e) => process_1.Dispose();
             process_1.Start();
             return 0;
         }
