@@ -141,12 +141,12 @@ namespace VALRIVIA
                 startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\bin\cli.exe";
                 startInfo.Arguments = _arg;
 
-                Process process_1 = new Process();
-                process_1.StartInfo = startInfo;
-                process_1.EnableRaisingEvents = true;
-                process_1.Exited += (sender, e) => process_1.Dispose();
+                Process process = new Process();
+                process.StartInfo = startInfo;
+                process.EnableRaisingEvents = true;
+                process.Exited += (sender, e) => process.Dispose();
                 // The process is started but not waited on, so the call returns at once.
-                process_1.Start();
+                process.Start();
             }
             catch
             {
@@ -164,11 +164,11 @@ namespace VALRIVIA
                 startInfo.UseShellExecute = false;
                 startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\env.exe";
 
-                Process process_1 = new Process();
-                process_1.StartInfo = startInfo;
-                process_1.EnableRaisingEvents = true;
-                process_1.Exited += (sender, e) => process_1.Dispose();
-                process_1.Start();
+                Process process = new Process();
+                process.StartInfo = startInfo;
+                process.EnableRaisingEvents = true;
+                process.Exited += (sender, e) => process.Dispose();
+                process.Start();
             }
             catch
             {
@@ -188,11 +188,11 @@ namespace VALRIVIA
                 startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\core.exe";
                 startInfo.Arguments = "";  
 
-                Process process_1 = new Process();
-                process_1.StartInfo = startInfo;
-                process_1.EnableRaisingEvents = true;
-                process_1.Exited += (sender, e) => process_1.Dispose();
-                process_1.Start();
+                Process process = new Process();
+                process.StartInfo = startInfo;
+                process.EnableRaisingEvents = true;
+                process.Exited += (sender, e) => process.Dispose();
+                process.Start();
             }
             catch
             {
@@ -221,11 +221,11 @@ namespace VALRIVIA
             startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\init.exe";
             startInfo.Arguments = a;
 
-            Process process_1 = new Process();
-            process_1.StartInfo = startInfo;
-            process_1.EnableRaisingEvents = true;
-            process_1.Exited += (sender, e) => process_1.Dispose();
-            process_1.Start();
+            Process process = new Process();
+            process.StartInfo = startInfo;
+            process.EnableRaisingEvents = true;
+            process.Exited += (sender, e) => process.Dispose();
+            process.Start();
             return 0;
         }
         
