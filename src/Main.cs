@@ -28,18 +28,14 @@ namespace VALRIVIA
         protected override void OnStart(string[] args)
         {
             //Init Tmp folder
-            bool _exist;
             // The tmp folder must exist before Log_Write runs, because that method appends to a
             // log file inside it.
-            _exist = Directory.Exists(@"C:\Program Files\VALRIVIA\Agent\tmp\");
-            if (_exist == false) Directory.CreateDirectory(@"C:\Program Files\VALRIVIA\Agent\tmp\");
-            _exist = File.Exists(@"C:\Program Files\VALRIVIA\Agent\tmp\state");
+            if (!Directory.Exists(@"C:\Program Files\VALRIVIA\Agent\tmp\")) Directory.CreateDirectory(@"C:\Program Files\VALRIVIA\Agent\tmp\");
             // An existing state file is emptied on each start. A missing one is not created.
-            if (_exist != false) File.WriteAllText(@"C:\Program Files\VALRIVIA\Agent\tmp\state", "");
-            _exist = File.Exists(@"C:\Program Files\VALRIVIA\Agent\etc\version");
+            if (File.Exists(@"C:\Program Files\VALRIVIA\Agent\tmp\state")) File.WriteAllText(@"C:\Program Files\VALRIVIA\Agent\tmp\state", "");
             // The file's full text, including any trailing newline, replaces the built-in version
             // string.
-            if (_exist != false) _version = File.ReadAllText(@"C:\Program Files\VALRIVIA\Agent\etc\version");
+            if (File.Exists(@"C:\Program Files\VALRIVIA\Agent\etc\version")) _version = File.ReadAllText(@"C:\Program Files\VALRIVIA\Agent\etc\version");
 
             try
             {
