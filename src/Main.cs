@@ -134,7 +134,7 @@ namespace VALRIVIA
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.RedirectStandardOutput = true;
                 startInfo.UseShellExecute = false;
-                startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\bin\cli.exe";
+                startInfo.FileName = _cli_exe;
                 startInfo.Arguments = _arg;
 
                 Process process = new Process();
@@ -206,16 +206,15 @@ namespace VALRIVIA
 
         public static int Send_Msg_to_VALRIVIA(string proc, string msg)
         {
-            string a = "";
             // Spaces become '#' so the message stays one argument. For example, "Current Version"
             // becomes "Current#Version".
-            a = "--send ad " + proc + " --message=" + msg.Replace(" ", "#") + " \n";
+            string arguments = "--send ad " + proc + " --message=" + msg.Replace(" ", "#") + " \n";
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             startInfo.RedirectStandardOutput = true;
             startInfo.UseShellExecute = false;
             startInfo.FileName = @"C:\Program Files\VALRIVIA\Agent\sbin\init.exe";
-            startInfo.Arguments = a;
+            startInfo.Arguments = arguments;
 
             Process process = new Process();
             process.StartInfo = startInfo;
